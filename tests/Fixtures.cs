@@ -9,8 +9,19 @@ using UnityEngine.Rendering;
 /// <summary>Each test starts in a fresh stand-in world.</summary>
 public abstract class HostTest
 {
+    readonly int firstLog = BepInEx.Logging.Logger.Sources.Count;
+
+    /// <summary>What the plug-in logger of that name logged in this test.</summary>
+    protected string Log(string source)
+    {
+        return string.Join("\n", BepInEx.Logging.Logger.Sources.Skip(firstLog).Where(s => s.SourceName == source).SelectMany(s => s.Lines));
+    }
+
     protected HostTest()
     {
+        Player.m_localPlayer = null;
+        if (ZDOMan.instance != null) ZDOMan.instance.Dispose();
+        Splatform.PlatformManager.DistributionPlatform = new Splatform.HostDistributionPlatform();
         StandIn.Engine.Reset();
         Debug.Lines.Clear();
         Jotunn.Managers.PrefabManager.Reset();
@@ -23,6 +34,34 @@ public abstract class HostTest
 /// <summary>Inputs that the tests build and hand the plug-ins.</summary>
 public static class Build
 {
+    /// <summary>A Native53 skeleton below parent, in ZalriroV5MotionData.Names order, each bone 0.1 m above its parent.</summary>
+    public static Transform[] Skeleton(Transform parent)
+    {
+        var bones = new Transform[53];
+        for (int i = 0; i < 53; i++)
+        {
+            bones[i] = new GameObject(LanmeVio.ZalriroV5MotionData.Names[i]).transform;
+            int p = LanmeVio.ZalriroV5MotionData.Parents[i];
+            bones[i].SetParent(p < 0 ? parent : bones[p], false);
+            bones[i].localPosition = new Vector3(0f, 0.1f, 0f);
+        }
+        return bones;
+    }
+
+    /// <summary>A player with its equipment and a network view owned by this session; the local player when local.</summary>
+    public static Player Player(bool local)
+    {
+        if (ZDOMan.instance == null) new ZDOMan(1L);
+        var owner = new GameObject("Player");
+        owner.SetActive(false);
+        owner.AddComponent<ZNetView>().SetZDO(new ZDO(new ZDOID(1L, (uint)owner.GetInstanceID()), 1L));
+        owner.AddComponent<VisEquipment>().m_isPlayer = true;
+        Player player = owner.AddComponent<Player>();
+        owner.SetActive(true);
+        if (local) global::Player.m_localPlayer = player;
+        return player;
+    }
+
     public static GameObject Child(GameObject parent, string name)
     {
         var child = new GameObject(name);

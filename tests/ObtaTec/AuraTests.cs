@@ -58,6 +58,6 @@ public class AuraTests : HostTest
         StandIn.Engine.Step();
         StandIn.Engine.Step();
         Assert.False(follower.OwnedEffect.activeSelf);
-        Assert.Single(Debug.Lines.Where(l => l.Contains("CHAOS_AURA_UNAVAILABLE")));
+        Assert.Single(Debug.Lines, l => l.Contains("CHAOS_AURA_UNAVAILABLE"));
     }
 }

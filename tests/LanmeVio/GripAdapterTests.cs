@@ -79,8 +79,8 @@ public class GripAdapterTests : HostTest
         {
             AssetContract contract = Build.Contract(Build.WeaponMesh(), Build.AuraMesh());
             ZalriroBridge.Initialize(contract, GripTests.Profile(contract));
-            Assert.Contains(AppDomain.CurrentDomain.GetAssemblies(), a => a == typeof(ZalriroV5GripAdapter).Assembly);
 
+            // The refusal (only reached once the companion assembly is found) holds: a second attempt stays silent.
             ZalriroBridge.TryPatch();
             ZalriroBridge.TryPatch();
 

@@ -80,5 +80,16 @@ namespace BepInEx.Bootstrap
     {
         /// <summary>The started plug-ins by GUID; the host fills it.</summary>
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
+
+        /// <summary>Host side: lists the plug-in's PluginInfo, then starts the plug-in on its own GameObject.</summary>
+        public static GameObject StartPlugin(Type type)
+        {
+            BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
+            var info = new PluginInfo { Metadata = metadata };
+            PluginInfos[metadata.GUID] = info;
+            var owner = new GameObject(metadata.Name);
+            info.Instance = (BaseUnityPlugin)owner.AddComponent(type);
+            return owner;
+        }
     }
 }

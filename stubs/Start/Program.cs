@@ -18,13 +18,13 @@ static class Program
         string folder = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "plugins");
         var started = new System.Collections.Generic.List<GameObject>();
         new GameObject("_GameMain").AddComponent<ObjectDB>();
-        started.Add(Start(typeof(VlceJesterArmorHost)));
+        started.Add(Chainloader.StartPlugin(typeof(VlceJesterArmorHost)));
         var plugins = Directory.GetFiles(folder, "*.dll").Select(Assembly.LoadFrom)
             .SelectMany(a => a.GetTypes())
             .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null)
             .GroupBy(t => t.GetCustomAttribute<BepInPlugin>().GUID)
             .Select(g => g.OrderByDescending(t => t.GetCustomAttribute<BepInPlugin>().Version).First());
-        foreach (Type plugin in plugins) started.Add(Start(plugin));
+        foreach (Type plugin in plugins) started.Add(Chainloader.StartPlugin(plugin));
         PrefabManager.RaiseVanillaPrefabsAvailable();
         ItemManager.Instance.RegisterItems(ObjectDB.instance, true);
         ItemManager.Instance.RegisterItems(ObjectDB.instance, false);
@@ -33,15 +33,5 @@ static class Program
         StandIn.Engine.EndOfFrame();
         Console.WriteLine("Started " + string.Join(", ", Chainloader.PluginInfos.Values.Select(p => p.Metadata.GUID + " " + p.Metadata.Version)));
         return 0;
-    }
-
-    static GameObject Start(Type type)
-    {
-        BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
-        var info = new PluginInfo { Metadata = metadata };
-        Chainloader.PluginInfos[metadata.GUID] = info;
-        var owner = new GameObject(metadata.Name);
-        info.Instance = (BaseUnityPlugin)owner.AddComponent(type);
-        return owner;
     }
 }

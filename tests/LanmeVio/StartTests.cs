@@ -9,17 +9,6 @@ using Xunit;
 
 public class ZalriroStartTests : HostTest
 {
-    /// <summary>As the start program does: the PluginInfos entry, then the plug-in on its own GameObject.</summary>
-    static GameObject Start(Type type)
-    {
-        BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
-        var info = new PluginInfo { Metadata = metadata };
-        Chainloader.PluginInfos[metadata.GUID] = info;
-        var owner = new GameObject(metadata.Name);
-        info.Instance = (BaseUnityPlugin)owner.AddComponent(type);
-        return owner;
-    }
-
     [Theory]
     [InlineData(false, false, "Chaos Armor host AuthorMode unavailable")]
     [InlineData(true, true, "Standalone F8 Zalriro test must be disabled before author integration")]
@@ -27,9 +16,9 @@ public class ZalriroStartTests : HostTest
     public void StartsSafelyDisabledRegistersNothingAndStaysQuiet(bool host, bool standaloneTest, string reason)
     {
         ObjectDB db = ZalriroWorld.Create();
-        if (host) Start(typeof(VlceJesterArmorHost));
+        if (host) Chainloader.StartPlugin(typeof(VlceJesterArmorHost));
         if (standaloneTest) Chainloader.PluginInfos["com.evdabex.taylorv5test"] = new PluginInfo();
-        GameObject plugin = Start(typeof(LanmeVio.Plugin));
+        GameObject plugin = Chainloader.StartPlugin(typeof(LanmeVio.Plugin));
         Player player = Build.Player(false);
         int items = db.m_items.Count, recipes = db.m_recipes.Count;
 

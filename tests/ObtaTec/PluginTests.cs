@@ -12,9 +12,7 @@ public class PluginTests : HostTest
     /// <summary>Starts the plug-in as the start program does; on the placeholders its Awake fails safely.</summary>
     internal static GameObject StartPlugin()
     {
-        var owner = new GameObject("Chaos Battleaxe");
-        Chainloader.PluginInfos[ObtaTec.Plugin.Guid] = new PluginInfo { Instance = owner.AddComponent<ObtaTec.Plugin>() };
-        return owner;
+        return Chainloader.StartPlugin(typeof(ObtaTec.Plugin));
     }
 
     static ObjectDB World()

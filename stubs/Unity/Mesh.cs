@@ -78,7 +78,6 @@ namespace UnityEngine
             set { uvChannels[0].Clear(); uvChannels[0].AddRange(value.Select(v => new Vector4(v.x, v.y, 0, 0))); }
         }
         public void GetUVs(int channel, List<Vector4> result) { Readable(); result.Clear(); result.AddRange(uvChannels[channel]); }
-        public void SetUVs(int channel, List<Vector4> values) { uvChannels[channel].Clear(); uvChannels[channel].AddRange(values); }
 
         public int subMeshCount
         {

@@ -331,7 +331,6 @@ namespace UnityEngine
                 return;
             }
         }
-        public static void print(object message) { Debug.Log(message); }
     }
 }
 

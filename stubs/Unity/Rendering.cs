@@ -69,8 +69,6 @@ namespace UnityEngine
         public void EnableKeyword(string keyword) { keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
         public bool IsKeywordEnabled(string keyword) { return keywords.Contains(keyword); }
-        public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
-        public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
     }
 
     public sealed partial class MaterialPropertyBlock
@@ -108,10 +106,8 @@ namespace UnityEngine
         public ReflectionProbeUsage reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
         public Material[] sharedMaterials { get { return (Material[])materials0.Clone(); } set { materials0 = (Material[])value.Clone(); } }
         public Material sharedMaterial { get { return materials0.Length > 0 ? materials0[0] : null; } set { if (materials0.Length == 0) materials0 = new Material[1]; materials0[0] = value; } }
-        public bool isVisible { get { return enabled && gameObject.activeInHierarchy; } }
         public void SetPropertyBlock(MaterialPropertyBlock properties) { block = properties == null ? new Dictionary<string, object>() : new Dictionary<string, object>(properties.values); }
         public void GetPropertyBlock(MaterialPropertyBlock properties) { properties.values = new Dictionary<string, object>(block); }
-        public bool HasPropertyBlock() { return block.Count > 0; }
     }
     public partial class MeshRenderer : Renderer { }
     public partial class MeshFilter : Component { public Mesh sharedMesh; public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } } }
@@ -146,7 +142,6 @@ namespace UnityEngine
     {
         int maxParticles0 = 1000; float rate = 10f; bool emissionEnabled = true, playing = true;
         public bool isPlaying { get { return playing; } }
-        public bool isEmitting { get { return playing && emissionEnabled; } }
         public void Play(bool withChildren = true) { foreach (ParticleSystem p in Systems(withChildren)) p.playing = true; }
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior behavior = ParticleSystemStopBehavior.StopEmitting) { foreach (ParticleSystem p in Systems(withChildren)) p.playing = false; }
         IEnumerable<ParticleSystem> Systems(bool withChildren) { return withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this }; }

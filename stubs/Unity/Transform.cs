@@ -17,9 +17,7 @@ namespace UnityEngine
         public Quaternion localRotation { get { return rotation0; } set { rotation0 = value; } }
         public Vector3 localScale { get { return scale0; } set { scale0 = value; } }
         public Transform parent { get { return parentTransform; } set { SetParent(value, true); } }
-        public Transform root { get { Transform t = this; while (t.parentTransform != null) t = t.parentTransform; return t; } }
         public int childCount { get { return children.Count; } }
-        public Transform GetChild(int index) { return children[index]; }
         public IEnumerator GetEnumerator() { return children.ToArray().GetEnumerator(); }
 
         public Matrix4x4 localToWorldMatrix
@@ -42,14 +40,9 @@ namespace UnityEngine
             set { rotation0 = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value; }
         }
         public Vector3 lossyScale { get { return parentTransform == null ? scale0 : Vector3.Scale(parentTransform.lossyScale, scale0); } }
-        public Vector3 forward { get { return rotation * Vector3.forward; } }
-        public Vector3 up { get { return rotation * Vector3.up; } }
-        public Vector3 right { get { return rotation * Vector3.right; } }
         public void SetPositionAndRotation(Vector3 p, Quaternion q) { position = p; rotation = q; }
         public Vector3 TransformPoint(Vector3 p) { return localToWorldMatrix.MultiplyPoint3x4(p); }
         public Vector3 InverseTransformPoint(Vector3 p) { return worldToLocalMatrix.MultiplyPoint3x4(p); }
-        public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
-        public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
 
         public void SetParent(Transform p) { SetParent(p, true); }
         public void SetParent(Transform p, bool worldPositionStays)

@@ -10,7 +10,7 @@ namespace LanmeVio
     {
         static ZalriroV5ClothClearance()
         {
-            // The hips and legs, whose rotations shape the cloth; eight bones of nine values fill
+            // The hips, the lower spine and the legs, whose rotations shape the cloth; eight bones of nine values fill
             // the 72 features.
             Bones = new[] { "Hips","Spine","LeftUpLeg","LeftLeg","LeftFoot","RightUpLeg","RightLeg","RightFoot" }.Select(n => Array.IndexOf(ZalriroV5MotionData.Names, n)).ToArray();
             Features = new double[Samples * Width];

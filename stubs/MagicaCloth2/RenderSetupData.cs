@@ -41,8 +41,8 @@ namespace MagicaCloth2
     }
 
     /// <summary>
-    /// The mesh and bones behind a source renderer: a SkinnedMeshRenderer's shared mesh and bones, or a
-    /// MeshRenderer's MeshFilter mesh.
+    /// The mesh and bones behind a source renderer: a SkinnedMeshRenderer's shared mesh and bones, the only kind the
+    /// plug-in hands a cloth.
     /// </summary>
     static class RendererSource
     {
@@ -58,13 +58,6 @@ namespace MagicaCloth2
                 for (int i = 0; i < bones.Length; i++)
                     if (!bones[i]) { error = "bone " + i + " is missing"; return false; }
                 if (bones.Length != 0 && mesh.bindposes.Length != bones.Length) { error = "bindpose count differs from bone count"; return false; }
-                return true;
-            }
-            if (renderer is MeshRenderer)
-            {
-                MeshFilter filter = renderer.GetComponent<MeshFilter>();
-                mesh = filter ? filter.sharedMesh : null;
-                if (!mesh) { error = "mesh renderer has no mesh"; return false; }
                 return true;
             }
             error = "renderer kind " + renderer.GetType().Name + " is not a mesh source";
@@ -144,12 +137,10 @@ namespace MagicaCloth2
             for (int i = 0; i < count; i++)
             {
                 Transform t = transformList[i];
-                Vector3 p = t.position, lp = t.localPosition;
-                Quaternion r = t.rotation, lr = t.localRotation;
-                transformPositions[i] = new float3(p.x, p.y, p.z);
-                transformRotations[i] = new quaternion(r.x, r.y, r.z, r.w);
-                transformLocalPositions[i] = new float3(lp.x, lp.y, lp.z);
-                transformLocalRotations[i] = new quaternion(lr.x, lr.y, lr.z, lr.w);
+                transformPositions[i] = t.position;
+                transformRotations[i] = t.rotation;
+                transformLocalPositions[i] = t.localPosition;
+                transformLocalRotations[i] = t.localRotation;
                 transformScales[i] = t.lossyScale;
             }
             result = ResultCode.Success();

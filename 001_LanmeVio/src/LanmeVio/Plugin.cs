@@ -111,7 +111,7 @@ namespace LanmeVio
                 cloakBundle=AssetBundle.LoadFromFile(c);
                 if(!cloakBundle||cloakBundle.GetAllAssetNames().Length!=1)
                     throw new InvalidOperationException("One custom cloak asset required");
-                CloakPrefab=cloakBundle.LoadAsset<GameObject>("ZalriroWolfCloak");
+                CloakPrefab=cloakBundle.LoadAsset<GameObject>(ZalriroWolfCloakItems.ItemId);
                 SkinnedMeshRenderer[] rs=CloakPrefab?CloakPrefab.GetComponentsInChildren<SkinnedMeshRenderer>(true):null;
                 if(rs==null||rs.Length!=2||CloakPrefab.GetComponentsInChildren<Animator>(true).Length!=0)
                     throw new InvalidOperationException("Cloak two-renderer contract");

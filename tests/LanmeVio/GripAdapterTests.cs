@@ -86,8 +86,7 @@ public class GripAdapterTests : HostTest
 
             string[] refusals = Log("Chaos Battleaxe").Split('\n').Where(l => l.Contains("CHAOS_ZALRIRO_FIT_UNAVAILABLE")).ToArray();
             Assert.Contains("hash/version contract differs", Assert.Single(refusals));
-            foreach (string name in new[] { "Tick", "Restore", "Clear" })
-                Assert.Null(Harmony.GetPatchInfo(typeof(ZalriroV5GripAdapter).GetMethod(name)));
+            Assert.False(Harmony.HasAnyPatches("com.torvedorheroes.chaosbattleaxe.optional-zalriro"));
         }
         finally
         {

@@ -1,4 +1,8 @@
 using System;
+using System.Linq;
+using System.Reflection;
+using HarmonyLib;
+using LanmeVio;
 using ObtaTec;
 using UnityEngine;
 using Xunit;
@@ -87,5 +91,66 @@ public class GripTests : HostTest
 
         attach.transform.Find("default").GetComponent<MeshFilter>().sharedMesh = Build.Mesh(10906, 7840 * 3, 1f);
         Assert.Throws<InvalidOperationException>(() => new JesterVisualLease(attach, contract));
+    }
+
+    [Fact]
+    public void BridgeKeepsOneFittedVisualOnTheZalriroHandsAndTheAuraFollowsIt()
+    {
+        Mesh weapon = Build.WeaponMesh();
+        AssetContract contract = Build.Contract(weapon, Build.AuraMesh());
+        ZalriroBridge.Initialize(contract, Profile(contract));
+        // Behind TryPatch's companion check: its adapter fields and three postfixes, joined as it joins them.
+        const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic;
+        foreach (string field in new[] { "player", "equipment", "native", "fitted" })
+            typeof(ZalriroBridge).GetField(field, Flags).SetValue(null, typeof(ZalriroV5GripAdapter).GetField(field, Flags));
+        var harmony = new Harmony("tests.chaos-grip");
+        foreach (string name in new[] { "Tick", "Restore", "Clear" })
+            harmony.Patch(typeof(ZalriroV5GripAdapter).GetMethod(name), postfix: new HarmonyMethod(typeof(ZalriroBridge).GetMethod("After" + name)));
+        try
+        {
+            Player player = Build.Player(true);
+            Transform[] native = Build.Skeleton(player.transform);
+            Transform[] fitted = Build.Skeleton(Build.Child(player.gameObject, "Fitted").transform);
+            GameObject attach = Build.Attach(native.First(b => b.name == "RightHand").gameObject, weapon);
+            MeshRenderer original = attach.transform.Find("default").GetComponent<MeshRenderer>();
+            var aura = original.gameObject.AddComponent<JesterAuraFollower>();
+            aura.AuraTemplate = Build.Aura(Build.AuraMesh());
+            player.GetComponent<VisEquipment>().SetRightItemInstance(attach);
+            player.SetRightItem(new ItemDrop.ItemData { m_dropPrefab = new GameObject("ObtaTec") });
+            Vector3 origin = attach.transform.position, shift = new Vector3(0f, 0.05f, 0.02f);
+            void Tips(Transform[] bones, string side, Vector3 at)
+            {
+                foreach (string tip in new[] { "Thumb2", "Index2", "Middle2", "Ring2", "Pinky2" }) bones.First(b => b.name == side + "Hand" + tip).position = origin + at;
+            }
+            Tips(native, "Right", new Vector3(X, 0f, 0.1f)); Tips(native, "Left", new Vector3(0.1f, 0f, 0.4f));
+            Tips(fitted, "Right", new Vector3(X, 0f, 0.1f) + shift); Tips(fitted, "Left", new Vector3(X + 0.05f, 0f, 0.4f) + shift);
+            var adapter = new ZalriroV5GripAdapter(player, player.GetComponent<VisEquipment>(), native, fitted, null);
+            Transform[] Visuals() { return attach.GetComponentsInChildren<Transform>(true).Where(t => t.name == "ObtaTec_FittedVisual").ToArray(); }
+
+            adapter.Tick(); StandIn.Engine.Step();
+            Transform visual = Assert.Single(Visuals());
+            for (int i = 0; i < 3; i++)
+            {
+                adapter.Tick(); StandIn.Engine.Step();
+                Assert.Same(visual, Assert.Single(Visuals()));
+                Assert.True(visual.gameObject.activeSelf && !original.enabled);
+                Assert.True(visual.position == original.transform.position + shift);
+                Assert.Same(visual, aura.FollowedTarget);
+            }
+            fitted.First(b => b.name == "RightHand").position += shift;
+            adapter.Tick(); StandIn.Engine.Step();
+            Assert.True(visual.position == original.transform.position + shift * 2f);
+            Assert.Equal(visual.position, aura.OwnedEffect.transform.position);
+
+            player.SetRightItem(new ItemDrop.ItemData { m_dropPrefab = new GameObject("Battleaxe") });
+            adapter.Tick(); StandIn.Engine.Step();
+            Assert.True(original.enabled);
+            Assert.Empty(Visuals());
+        }
+        finally
+        {
+            harmony.UnpatchAll(harmony.Id);
+            ZalriroBridge.Shutdown();
+        }
     }
 }

@@ -81,14 +81,14 @@ namespace LanmeVio
                 if (item == null || !item.m_dropPrefab || item.m_dropPrefab.name != "BattleaxeCrystal" ||
                     !instance || !instance.activeInHierarchy)
                 {
-                    Clear();
+                    Release();
                     return;
                 }
                 // A new attachment object gets a new lease; the old one is cleared first so its
                 // copy does not linger.
                 if (instance != root || lease == null)
                 {
-                    Clear();
+                    Release();
                     root = instance;
                     lease = new CrystalWeaponVisualLease(instance);
                 }
@@ -115,7 +115,14 @@ namespace LanmeVio
             if (lease != null) lease.Restore();
         }
 
+        // Tick lets go of its own lease through Release, not the public Clear that ObtaTec's bridge
+        // follows, so a held Chaos Battleaxe keeps the bridge's fit.
         public void Clear()
+        {
+            Release();
+        }
+
+        void Release()
         {
             if (lease != null) lease.Clear();
             lease = null;

@@ -52,19 +52,12 @@ namespace BepInEx
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
 
         /// <summary>A hard dependency on at least that version.</summary>
         public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) : this(DependencyGUID)
         {
-            MinimumVersion = new Version(MinimumDependencyVersion);
         }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public Version MinimumVersion { get; }
     }
 
     public class PluginInfo

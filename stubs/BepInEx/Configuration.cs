@@ -52,13 +52,9 @@ namespace BepInEx.Configuration
     {
         internal ConfigEntry(ConfigDefinition definition, T defaultValue)
         {
-            Definition = definition;
-            DefaultValue = defaultValue;
             Value = defaultValue;
         }
 
-        public ConfigDefinition Definition { get; }
-        public T DefaultValue { get; }
         public T Value { get; set; }
     }
 }

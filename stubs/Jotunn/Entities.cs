@@ -32,12 +32,8 @@ namespace Jotunn.Entities
         public CustomRecipe(Recipe recipe, bool fixReference, bool fixRequirementReferences)
         {
             Recipe = recipe;
-            FixReference = fixReference;
-            FixRequirementReferences = fixRequirementReferences;
         }
 
         public Recipe Recipe { get; set; }
-        public bool FixReference { get; set; }
-        public bool FixRequirementReferences { get; set; }
     }
 }

@@ -25,15 +25,9 @@ namespace MagicaCloth2
         public static ResultCode Error(string reason) { return new ResultCode(State.Error, reason ?? "unspecified"); }
 
         public bool IsSuccess() { return state == State.Success; }
-        public bool IsError() { return state == State.Error; }
 
-        /// <summary>Why the check failed; null unless <see cref="IsError"/>.</summary>
+        /// <summary>Why the check failed.</summary>
         public string Reason { get { return reason; } }
-
-        public override string ToString()
-        {
-            return state == State.Error ? "Error: " + reason : state.ToString();
-        }
     }
 
     /// <summary>

@@ -37,7 +37,7 @@ namespace MagicaCloth2
 
         /// <summary>
         /// Copies every setting of <paramref name="source"/>, references included. With <paramref name="deepCopy"/>
-        /// the lists and setting blocks are new copies; without it they are shared with the source.
+        /// the lists and setting blocks are new copies.
         /// </summary>
         public void Import(ClothSerializeData source, bool deepCopy)
         {
@@ -45,16 +45,16 @@ namespace MagicaCloth2
             clothType = source.clothType;
             meshWriteMode = source.meshWriteMode;
             paintMode = source.paintMode;
-            sourceRenderers = deepCopy ? Copy(source.sourceRenderers) : source.sourceRenderers;
-            paintMaps = deepCopy ? Copy(source.paintMaps) : source.paintMaps;
-            rootBones = deepCopy ? Copy(source.rootBones) : source.rootBones;
-            springConstraint = deepCopy ? source.springConstraint.Clone() : source.springConstraint;
-            customSkinningSetting = deepCopy ? source.customSkinningSetting.Clone() : source.customSkinningSetting;
-            normalAlignmentSetting = deepCopy ? source.normalAlignmentSetting.Clone() : source.normalAlignmentSetting;
-            inertiaConstraint = deepCopy ? source.inertiaConstraint.Clone() : source.inertiaConstraint;
-            selfCollisionConstraint = deepCopy ? source.selfCollisionConstraint.Clone() : source.selfCollisionConstraint;
-            colliderCollisionConstraint = deepCopy ? source.colliderCollisionConstraint.Clone() : source.colliderCollisionConstraint;
-            cullingSettings = deepCopy ? source.cullingSettings.Clone() : source.cullingSettings;
+            sourceRenderers = Copy(source.sourceRenderers);
+            paintMaps = Copy(source.paintMaps);
+            rootBones = Copy(source.rootBones);
+            springConstraint = source.springConstraint.Clone();
+            customSkinningSetting = source.customSkinningSetting.Clone();
+            normalAlignmentSetting = source.normalAlignmentSetting.Clone();
+            inertiaConstraint = source.inertiaConstraint.Clone();
+            selfCollisionConstraint = source.selfCollisionConstraint.Clone();
+            colliderCollisionConstraint = source.colliderCollisionConstraint.Clone();
+            cullingSettings = source.cullingSettings.Clone();
         }
 
         internal static List<T> Copy<T>(List<T> list)
@@ -80,8 +80,6 @@ namespace MagicaCloth2
                     if (!RendererSource.Read(renderer, out mesh, out bones, out why)) return ResultCode.Error("Source renderer " + i + ": " + why);
                     if (mesh.vertexCount == 0) return ResultCode.Error("Source renderer " + i + " has no vertices");
                 }
-                if (paintMode != PaintMode.Manual && (paintMaps == null || paintMaps.Count != sourceRenderers.Count || paintMaps.Exists(x => !x)))
-                    return ResultCode.Error("Texture paint mode needs one paint map per source renderer");
                 if (paintMode == PaintMode.Manual)
                 {
                     if (data2 == null || data2.vertexAttributeList == null || data2.vertexAttributeList.Count == 0)
@@ -101,14 +99,6 @@ namespace MagicaCloth2
                     }
                 }
             }
-            else if (clothType == ClothProcess.ClothType.BoneCloth)
-            {
-                if (rootBones == null || rootBones.Count == 0 || rootBones.Exists(x => !x)) return ResultCode.Error("BoneCloth needs its root bones");
-            }
-            if (customSkinningSetting.enable && (customSkinningSetting.skinningBones == null || customSkinningSetting.skinningBones.Count == 0 || customSkinningSetting.skinningBones.Exists(x => !x)))
-                return ResultCode.Error("Custom skinning is enabled without its bones");
-            if (data2 != null && data2.preBuildData != null && data2.preBuildData.enabled)
-                return ResultCode.Error("Pre-build data is enabled but none is held");
             return ResultCode.Success();
         }
     }

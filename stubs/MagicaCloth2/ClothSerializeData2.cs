@@ -59,10 +59,5 @@ namespace MagicaCloth2
         public override int GetHashCode() { return value; }
         public static bool operator ==(VertexAttribute a, VertexAttribute b) { return a.value == b.value; }
         public static bool operator !=(VertexAttribute a, VertexAttribute b) { return a.value != b.value; }
-
-        public override string ToString()
-        {
-            return value == FixedFlag ? "Fixed" : value == MoveFlag ? "Move" : value == 0 ? "Invalid" : "0x" + value.ToString("X2");
-        }
     }
 }

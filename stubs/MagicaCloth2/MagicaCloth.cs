@@ -12,7 +12,6 @@ namespace MagicaCloth2
         [SerializeField] ClothSerializeData2 serializeData2 = new ClothSerializeData2();
 
         [NonSerialized] ClothProcess process;
-        [NonSerialized] bool autoBuild = true;
         [NonSerialized] bool initialized;
         [NonSerialized] bool built;
 
@@ -31,12 +30,10 @@ namespace MagicaCloth2
         }
 
         /// <summary>
-        /// Stops the component from building on its own at start. The stand-in never builds on its own; the request
-        /// is kept.
+        /// Stops the component from building on its own at start. The stand-in never builds on its own.
         /// </summary>
         public void DisableAutoBuild()
         {
-            autoBuild = false;
         }
 
         /// <summary>Readies the component for a build; repeated calls do nothing.</summary>

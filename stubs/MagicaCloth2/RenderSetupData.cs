@@ -15,11 +15,7 @@ namespace MagicaCloth2
     {
         [SerializeField] internal Transform transform;
         [SerializeField] internal bool recorded;
-        [SerializeField] internal Vector3 position;
-        [SerializeField] internal Quaternion rotation;
         [SerializeField] internal Vector3 scale;
-        [SerializeField] internal Vector3 localPosition;
-        [SerializeField] internal Quaternion localRotation;
 
         TransformRecord()
         {
@@ -31,11 +27,7 @@ namespace MagicaCloth2
             if (read && transform)
             {
                 recorded = true;
-                position = transform.position;
-                rotation = transform.rotation;
                 scale = transform.lossyScale;
-                localPosition = transform.localPosition;
-                localRotation = transform.localRotation;
             }
         }
     }

@@ -11,7 +11,7 @@ namespace UnityEngine
 {
     public static partial class Time
     {
-        public static float realtimeSinceStartup, time, deltaTime = 1f / 60f;
+        public static float realtimeSinceStartup, time;
         public static int frameCount;
         internal static void Reset() { realtimeSinceStartup = 0f; time = 0f; frameCount = 0; }
     }
@@ -35,7 +35,6 @@ namespace UnityEngine
         /// <summary>Everything logged, in order; the host prints it.</summary>
         public static readonly List<string> Lines = new List<string>();
         static void Write(string level, object message) { string line = "[" + level + "] " + message; Lines.Add(line); Console.WriteLine(line); }
-        public static void Log(object message) { Write("Info", message); }
         public static void LogWarning(object message) { Write("Warning", message); }
         public static void LogError(object message) { Write("Error", message); }
         public static void LogException(Exception exception) { Write("Exception", exception); }
@@ -83,7 +82,6 @@ namespace Unity.Mathematics
         public float x, y, z;
         public float3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static implicit operator float3(UnityEngine.Vector3 v) { return new float3(v.x, v.y, v.z); }
-        public static implicit operator UnityEngine.Vector3(float3 v) { return new UnityEngine.Vector3(v.x, v.y, v.z); }
     }
     public partial struct float4
     {
@@ -94,9 +92,7 @@ namespace Unity.Mathematics
     {
         public float4 value;
         public quaternion(float x, float y, float z, float w) { value = new float4(x, y, z, w); }
-        public quaternion(float4 value) { this.value = value; }
         public static implicit operator quaternion(UnityEngine.Quaternion q) { return new quaternion(q.x, q.y, q.z, q.w); }
-        public static implicit operator UnityEngine.Quaternion(quaternion q) { return new UnityEngine.Quaternion(q.value.x, q.value.y, q.value.z, q.value.w); }
     }
 }
 

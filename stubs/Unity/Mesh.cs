@@ -16,7 +16,6 @@ namespace Unity.Collections
         public NativeArray(T[] array, Allocator allocator) { items = (T[])array.Clone(); }
         public int Length { get { return items.Length; } }
         public T this[int index] { get { return items[index]; } set { items[index] = value; } }
-        public T[] ToArray() { return (T[])items.Clone(); }
         public void Dispose() { }
     }
 }
@@ -194,7 +193,6 @@ namespace UnityEngine
         {
             readonly Mesh[] meshes;
             internal MeshDataArray(Mesh mesh) { meshes = new[] { mesh }; }
-            public int Length { get { return meshes.Length; } }
             public MeshData this[int index] { get { return new MeshData(meshes[index]); } }
             public void Dispose() { }
         }
@@ -202,7 +200,6 @@ namespace UnityEngine
         {
             readonly Mesh mesh;
             internal MeshData(Mesh mesh) { this.mesh = mesh; }
-            public int vertexCount { get { return mesh.vertexCount; } }
             public NativeArray<T> GetVertexData<T>(int stream = 0) where T : struct
             {
                 byte[] bytes = mesh.VertexData(stream);

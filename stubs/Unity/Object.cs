@@ -51,13 +51,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object { return (T)Instantiate((Object)original, null, false, true); }
         public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Instantiate(original, parent, false, false); }
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object { return (T)Instantiate(original, parent, worldPositionStays, false); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            T copy = Instantiate(original);
-            Transform t = copy is GameObject g ? g.transform : ((Component)(Object)copy).transform;
-            t.SetPositionAndRotation(position, rotation);
-            return copy;
-        }
         static Object Instantiate(Object original, Transform parent, bool worldPositionStays, bool keepWorldPose)
         {
             if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
@@ -180,7 +173,6 @@ namespace UnityEngine
         bool active = true;
         public int layer;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -188,10 +180,8 @@ namespace UnityEngine
             Attach(ownTransform);
             Live.Add(this);
         }
-        public GameObject(string name, params Type[] types) : this(name) { foreach (Type t in types) AddComponent(t); }
 
         public Transform transform { get { return ownTransform; } }
-        public GameObject gameObject { get { return this; } }
         public bool activeSelf { get { return active; } }
         public bool activeInHierarchy { get { return !destroyed && active && (ownTransform.parent == null || ownTransform.parent.gameObject.activeInHierarchy); } }
         internal void SetActiveSilently(bool value) { active = value; }
@@ -275,7 +265,6 @@ namespace UnityEngine
         internal override string GetName() { return owner != null ? owner.name : base.GetName(); }
         internal override void SetName(string value) { if (owner != null) owner.name = value; else base.SetName(value); }
         public T GetComponent<T>() { return owner.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return owner.GetComponent(type); }
         public T[] GetComponents<T>() { return owner.GetComponents<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive = false) { return owner.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return owner.GetComponentsInChildren<T>(includeInactive); }
@@ -345,7 +334,7 @@ namespace StandIn
 
         public static void Step()
         {
-            Time.frameCount++; Time.time += DeltaTime; Time.realtimeSinceStartup += DeltaTime; Time.deltaTime = DeltaTime;
+            Time.frameCount++; Time.time += DeltaTime; Time.realtimeSinceStartup += DeltaTime;
             foreach (string message in new[] { "Start", "Update", "LateUpdate" })
                 foreach (MonoBehaviour b in Running())
                 {

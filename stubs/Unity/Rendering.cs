@@ -74,12 +74,7 @@ namespace UnityEngine
     public sealed partial class MaterialPropertyBlock
     {
         internal Dictionary<string, object> values = new Dictionary<string, object>();
-        public bool isEmpty { get { return values.Count == 0; } }
-        public void Clear() { values.Clear(); }
         public void SetColor(string property, Color color) { values[property] = color; }
-        public Color GetColor(string property) { return values.TryGetValue(property, out object v) ? (Color)v : new Color(0, 0, 0, 0); }
-        public void SetFloat(string property, float value) { values[property] = value; }
-        public float GetFloat(string property) { return values.TryGetValue(property, out object v) ? (float)v : 0f; }
     }
 
     public partial class Texture : Object { public int width, height; }
@@ -110,7 +105,7 @@ namespace UnityEngine
         public void GetPropertyBlock(MaterialPropertyBlock properties) { properties.values = new Dictionary<string, object>(block); }
     }
     public partial class MeshRenderer : Renderer { }
-    public partial class MeshFilter : Component { public Mesh sharedMesh; public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } } }
+    public partial class MeshFilter : Component { public Mesh sharedMesh; }
     public partial class SkinnedMeshRenderer : Renderer
     {
         Transform[] boneList = new Transform[0];
@@ -133,15 +128,12 @@ namespace UnityEngine
     {
         public float time = 5f;
         public bool emitting = true;
-        /// <summary>How many times the trail was cleared; a trail keeps no geometry here.</summary>
-        public int clears;
-        public void Clear() { clears++; }
+        public void Clear() { }
     }
 
     public sealed partial class ParticleSystem : Component
     {
         int maxParticles0 = 1000; float rate = 10f; bool emissionEnabled = true, playing = true;
-        public bool isPlaying { get { return playing; } }
         public void Play(bool withChildren = true) { foreach (ParticleSystem p in Systems(withChildren)) p.playing = true; }
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior behavior = ParticleSystemStopBehavior.StopEmitting) { foreach (ParticleSystem p in Systems(withChildren)) p.playing = false; }
         IEnumerable<ParticleSystem> Systems(bool withChildren) { return withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this }; }
@@ -170,8 +162,8 @@ namespace UnityEngine
 
     public partial class ParticleSystemRenderer : Renderer { }
     public partial class Light : Behaviour { }
-    public partial class Collider : Component { public bool enabled = true; }
-    public partial class BoxCollider : Collider { public Vector3 center, size = Vector3.one; }
+    public partial class Collider : Component { }
+    public partial class BoxCollider : Collider { }
     public partial class Rigidbody : Component { public Vector3 linearVelocity; }
     public partial class Avatar : Object { }
     public partial class RuntimeAnimatorController : Object { }

@@ -1,12 +1,11 @@
 // Stand-in for the Unity engine's Transform (UnityEngine.CoreModule): a local position/rotation/scale hierarchy with
 // world poses composed through the parents.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public partial class Transform : Component, IEnumerable
+    public partial class Transform : Component
     {
         Transform parentTransform;
         internal readonly List<Transform> children = new List<Transform>();
@@ -18,7 +17,6 @@ namespace UnityEngine
         public Vector3 localScale { get { return scale0; } set { scale0 = value; } }
         public Transform parent { get { return parentTransform; } set { SetParent(value, true); } }
         public int childCount { get { return children.Count; } }
-        public IEnumerator GetEnumerator() { return children.ToArray().GetEnumerator(); }
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -44,7 +42,6 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p) { return localToWorldMatrix.MultiplyPoint3x4(p); }
         public Vector3 InverseTransformPoint(Vector3 p) { return worldToLocalMatrix.MultiplyPoint3x4(p); }
 
-        public void SetParent(Transform p) { SetParent(p, true); }
         public void SetParent(Transform p, bool worldPositionStays)
         {
             bool before = gameObject.activeInHierarchy;

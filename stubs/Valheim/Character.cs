@@ -1,5 +1,5 @@
 // Stand-in for Valheim's Character, Humanoid, Player and Inventory (assembly_valheim): the members the plug-ins call
-// or read by reflection. Host side: Humanoid.SetRightItem/SetAttacking, Character.SetHealth, Inventory.AddItem,
+// or read by reflection. Host side: Humanoid.SetRightItem,
 // Player.m_localPlayer. Character.Awake takes the first Animator below it, as the game does, so a test adds the
 // Animator child before the Character (or builds the object inactive and activates it once complete).
 using System.Collections.Generic;
@@ -18,7 +18,6 @@ public class Character : MonoBehaviour
     }
 
     public float GetHealth() { return m_health; }
-    public void SetHealth(float health) { m_health = health; }
     public virtual bool InAttack() { return false; }
 }
 
@@ -34,8 +33,6 @@ public class Humanoid : Character
 
     /// <summary>Host side: the item in the right hand (null for none).</summary>
     public void SetRightItem(ItemDrop.ItemData item) { m_rightItem = item; }
-    /// <summary>Host side: whether InAttack reports an attack.</summary>
-    public void SetAttacking(bool attacking) { m_attacking = attacking; }
 }
 
 public class Player : Humanoid
@@ -59,11 +56,4 @@ public class Inventory
 {
     /// <summary>Read by reflection (Inventory.m_inventory).</summary>
     private List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
-
-    public bool AddItem(ItemDrop.ItemData item)
-    {
-        if (item == null) return false;
-        m_inventory.Add(item);
-        return true;
-    }
 }

@@ -1,8 +1,7 @@
 // Stand-in for Valheim's network objects (assembly_valheim): ZNetView, ZDO, ZDOID, ZDOMan, ZDOVars and ZNet with
 // its player list. No networking: a ZDO keeps its values locally, keyed by the stable hash of their names as the game
 // does. Host side: new ZDOMan(sessionID) is this peer's session (ZDOMan.instance until disposed); new ZDO(uid, owner)
-// is owned by this peer when owner equals that session id; ZNetView.SetZDO gives a view its ZDO; ZNet.AddPlayer
-// fills the player list.
+// is owned by this peer when owner equals that session id; ZNetView.SetZDO gives a view its ZDO.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -32,7 +31,6 @@ public class ZDO
     }
 
     public long GetOwner() { return m_owner; }
-    public void SetOwner(long owner) { m_owner = owner; }
     /// <summary>Owned by this peer: the owner is set (not 0) and is the session id of ZDOMan.instance.</summary>
     public bool IsOwner() { return m_owner != 0L && m_owner == ZDOMan.GetSessionID(); }
 
@@ -57,7 +55,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public bool Equals(ZDOID other) { return UserID == other.UserID && ID == other.ID; }
     public override bool Equals(object other) { return other is ZDOID id && Equals(id); }
     public override int GetHashCode() { return UserID.GetHashCode() ^ (int)ID; }
-    public override string ToString() { return UserID + ":" + ID; }
     public static bool operator ==(ZDOID a, ZDOID b) { return a.Equals(b); }
     public static bool operator !=(ZDOID a, ZDOID b) { return !a.Equals(b); }
 }
@@ -107,9 +104,6 @@ public class ZNet : MonoBehaviour
     }
 
     public List<PlayerInfo> GetPlayerList() { return m_players; }
-
-    /// <summary>Host side: a connected player.</summary>
-    public void AddPlayer(PlayerInfo player) { m_players.Add(player); }
 }
 
 /// <summary>A player's platform identity as the network passes it on.</summary>

@@ -19,9 +19,8 @@ public class AuraTests : HostTest
     public void TrailFollowsTheAttackAndNeverARetargetOrJump()
     {
         JesterAuraFollower follower = Follower(out GameObject weapon, out Renderer replaced);
-        TrailRenderer trail = follower.OwnedEffect == null ? null : follower.OwnedEffect.GetComponentInChildren<TrailRenderer>(true);
         follower.Tick(1f, true);
-        trail = follower.OwnedEffect.GetComponentInChildren<TrailRenderer>(true);
+        TrailRenderer trail = follower.OwnedEffect.GetComponentInChildren<TrailRenderer>(true);
         Assert.False(trail.emitting);
         follower.Tick(1.1f, true);
         Assert.True(trail.emitting);

@@ -12,9 +12,6 @@ namespace LanmeVio
     {
         private readonly Transform nativeWrapper;
         private readonly Transform[] targets, fitted = new Transform[53];
-        // The only caller passes null for both; they are kept but nothing is reported through them.
-        private readonly Action<string> trace;
-        private readonly Action<Exception> fault;
         private readonly ZalriroV5PoseMath math = new ZalriroV5PoseMath();
         public PoseMatrix[] LastAuthorLocal { get; private set; }
         public int SuccessfulTicks { get; private set; }
@@ -38,7 +35,7 @@ namespace LanmeVio
             }
             // The cloth was rebound onto the fitted skeleton, so it follows the bones driven here.
             if (cloth.rootBone != fittedBody.rootBone) throw new InvalidOperationException("Cloth is not bound to the fitted skeleton");
-            this.nativeWrapper = nativeWrapper; this.targets = (Transform[])targets.Clone(); this.trace = trace; this.fault = fault;
+            this.nativeWrapper = nativeWrapper; this.targets = (Transform[])targets.Clone();
         }
         public void Tick()
         {

@@ -1,7 +1,7 @@
 // Stand-in for Valheim's Character, Humanoid, Player and Inventory (assembly_valheim): the members the plug-ins call
-// or read by reflection. Host side: Humanoid.SetRightItem,
-// Player.m_localPlayer. Character.Awake takes the first Animator below it, as the game does, so a test adds the
-// Animator child before the Character (or builds the object inactive and activates it once complete).
+// or read by reflection. Host side: Humanoid.SetRightItem, Player.m_localPlayer. Character.Awake takes the first
+// Animator below it, as the game does, so a test adds the Animator child before the Character (or builds the object
+// inactive and activates it once complete).
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -149,7 +149,7 @@ public class GripTests : HostTest
         }
         finally
         {
-            harmony.UnpatchAll(harmony.Id);
+            harmony.UnpatchSelf();
             ZalriroBridge.Shutdown();
         }
     }

@@ -102,9 +102,11 @@ public class AvatarTests : HostTest
         uploaded.UploadMeshData(true);
         renderer.sharedMesh = uploaded;
         Assert.Throws<InvalidOperationException>(() => ZalriroV5CanonicalCoordinates.ConvertClone(clone, owned));
+        Assert.Equal(new Vector3(-0.3f, 1f, 0.2f), bone.localPosition); // a refused clone is left as it was
         renderer.sharedMesh = source;
         Build.Child(clone, "Second").AddComponent<SkinnedMeshRenderer>().sharedMesh = source;
         Assert.Throws<InvalidOperationException>(() => ZalriroV5CanonicalCoordinates.ConvertClone(clone, owned));
+        Assert.Equal(new Quaternion(0.1f, -0.2f, -0.3f, 0.927362f), bone.localRotation);
     }
 
     static readonly string[] Tints = { "_Color", "_SkinColor", "_ChestColor", "_LegsColor" };

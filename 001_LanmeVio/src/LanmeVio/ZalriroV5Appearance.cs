@@ -42,8 +42,8 @@ namespace LanmeVio
                     if(!AuthorState.CanActivate(Plugin.Enabled!=null&&Plugin.Enabled.Value,AuthorIdentity.ValidateLocal(),true,view.IsOwner(),true)){RevokeLocal();selected=false;return;}
                     // The toggle is read from the shared state rather than the local field, so it
                     // flips what others see. Selecting again clears an earlier fault and builds
-                    // the visual ahead of LateUpdate.
-                    if(Input.GetKeyDown(KeyCode.F8)){bool next=!zdo.GetBool("nh_vlcejester_author_avatar_v1",false);if(next){faulted=false;if(!visual)CreateVisual();}selected=next;zdo.Set("nh_vlcejester_author_avatar_v1",selected);Plugin.Info("ZALRIRO_AUTHOR_F8 appearance="+selected+" samePlayer="+player.GetInstanceID());}
+                    // the visual ahead of LateUpdate once the body model is there.
+                    if(Input.GetKeyDown(KeyCode.F8)){bool next=!zdo.GetBool("nh_vlcejester_author_avatar_v1",false);if(next){faulted=false;if(!visual&&equipment.m_bodyModel)CreateVisual();}selected=next;zdo.Set("nh_vlcejester_author_avatar_v1",selected);Plugin.Info("ZALRIRO_AUTHOR_F8 appearance="+selected+" samePlayer="+player.GetInstanceID());}
                     else selected=zdo.GetBool("nh_vlcejester_author_avatar_v1",false);
                 }else selected=AuthorState.CanRender(true,true,true,zdo.GetBool("nh_vlcejester_author_avatar_v1",false),AuthorIdentity.ValidateRemote(zdo));
             }catch(Exception e){faulted=true;selected=false;RevokeLocal();DestroyVisual();Plugin.Error(e);}}

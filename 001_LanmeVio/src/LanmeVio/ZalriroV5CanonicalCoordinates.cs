@@ -45,6 +45,11 @@ namespace LanmeVio
         public static void ConvertClone(GameObject importedClone, ICollection<UnityEngine.Object> owned)
         {
             if (!importedClone) throw new ArgumentNullException("importedClone");
+            var renderers = importedClone.GetComponentsInChildren<SkinnedMeshRenderer>(true);
+            if (renderers.Length != 1) throw new InvalidOperationException("Expected one independently imported equipment renderer");
+            SkinnedMeshRenderer mirroredRenderer = renderers[0];
+            Mesh source = mirroredRenderer.sharedMesh;
+            if (!source || !source.isReadable) throw new InvalidOperationException("Readable imported source mesh required");
             // This includes the root transform, so the whole hierarchy is mirrored about the
             // root's parent space.
             foreach (Transform t in importedClone.GetComponentsInChildren<Transform>(true))
@@ -55,11 +60,6 @@ namespace LanmeVio
                 // Mirror the rotation through the YZ plane; W is unchanged.
                 t.localRotation = new Quaternion(r.x, -r.y, -r.z, r.w);
             }
-            var renderers = importedClone.GetComponentsInChildren<SkinnedMeshRenderer>(true);
-            if (renderers.Length != 1) throw new InvalidOperationException("Expected one independently imported equipment renderer");
-            SkinnedMeshRenderer mirroredRenderer = renderers[0];
-            Mesh source = mirroredRenderer.sharedMesh;
-            if (!source || !source.isReadable) throw new InvalidOperationException("Readable imported source mesh required");
             Mesh mesh = UnityEngine.Object.Instantiate(source);
             mesh.name = source.name + "_NATIVE_COORDINATE_TEST_COPY";
             if (owned != null) owned.Add(mesh);

@@ -81,13 +81,13 @@ namespace ObtaTec {
     // Each tick first undoes last tick's lease, so the grip offset is rebuilt from the current
     // pose and never accumulates frame over frame.
     AfterRestore(__instance);
-    Player p=player.GetValue(__instance) as Player; VisEquipment visual=equipment.GetValue(__instance) as VisEquipment;
-    if(!p || !visual)return;
+    Player p=player.GetValue(__instance) as Player; VisEquipment visEquipment=equipment.GetValue(__instance) as VisEquipment;
+    if(!p || !visEquipment)return;
     ItemDrop.ItemData item=RightItem.Invoke(p,null) as ItemDrop.ItemData;
     // Another item in the right hand releases this adapter's lease, so only the battleaxe is ever
     // moved.
     if(item==null || !item.m_dropPrefab || !MatchesItem(item.m_dropPrefab.name)){AfterClear(__instance);return;}
-    GameObject root=Right.GetValue(visual) as GameObject;
+    GameObject root=Right.GetValue(visEquipment) as GameObject;
     if(!root || !root.activeInHierarchy){AfterClear(__instance);return;}
     // Grip math assumes a unit-scale attachment; lossyScale off by more than about 0.001 per axis
     // in length is rejected.
@@ -96,20 +96,20 @@ namespace ObtaTec {
     // A new attachment object gets a fresh lease; the old one is cleared first so its visual is
     // not left modified.
     if(state.Root!=root || state.Lease==null){if(state.Lease!=null)state.Lease.Clear();state.Lease=null;state.Root=root;state.Lease=new JesterVisualLease(root,contract);}
-    Dictionary<string,Transform> originals=native.GetValue(__instance) as Dictionary<string,Transform>;
-    Dictionary<string,Transform> visibleFit=fitted.GetValue(__instance) as Dictionary<string,Transform>;
+    Dictionary<string,Transform> nativeBones=native.GetValue(__instance) as Dictionary<string,Transform>;
+    Dictionary<string,Transform> fittedBones=fitted.GetValue(__instance) as Dictionary<string,Transform>;
     // Both bone maps must hold exactly 53 entries.
-    if(originals==null || visibleFit==null || originals.Count!=53 || visibleFit.Count!=53)throw new InvalidOperationException("Optional Zalriro Native53 dictionaries differ");
-    Transform visibleHips;
+    if(nativeBones==null || fittedBones==null || nativeBones.Count!=53 || fittedBones.Count!=53)throw new InvalidOperationException("Optional Zalriro Native53 dictionaries differ");
+    Transform fittedHips;
     // Hidden fitted hierarchy means the fitted hands are not on screen, so aligning to them would
     // misplace the grip.
-    if(!visibleFit.TryGetValue("Hips",out visibleHips) || !visibleHips || !visibleHips.gameObject.activeInHierarchy)throw new InvalidOperationException("Fitted Zalriro hierarchy inactive; ordinary Jester visual retained");
+    if(!fittedBones.TryGetValue("Hips",out fittedHips) || !fittedHips || !fittedHips.gameObject.activeInHierarchy)throw new InvalidOperationException("Fitted Zalriro hierarchy inactive; ordinary Jester visual retained");
     Vector3 origin=root.transform.position;
-    Vector3 nearbis=Center(originals,"Right",origin),visibleCenter=Center(visibleFit,"Right",origin);
-    Vector3 nearOffhand=Center(originals,"Left",origin),offhandCenter=Center(visibleFit,"Left",origin);
-    float distance,spin;
-    Quaternion partialRotation=JesterGripMath.Calculate(profile,root.transform.localToWorldMatrix,nearbis,visibleCenter,nearOffhand,offhandCenter,out distance,out spin);
-    state.Lease.Apply(origin,nearbis,visibleCenter,partialRotation);
+    Vector3 nativeRight=Center(nativeBones,"Right",origin),fittedRight=Center(fittedBones,"Right",origin);
+    Vector3 nativeLeft=Center(nativeBones,"Left",origin),fittedLeft=Center(fittedBones,"Left",origin);
+    float weight,tilt;
+    Quaternion partialRotation=JesterGripMath.Calculate(profile,root.transform.localToWorldMatrix,nativeRight,fittedRight,nativeLeft,fittedLeft,out weight,out tilt);
+    state.Lease.Apply(origin,nativeRight,fittedRight,partialRotation);
     if(logged.Add("active"))Plugin.Info("CHAOS_ZALRIRO_FIT active=True itemOnly=ObtaTec socketsCollidersUnchanged=True clonedEffectsFollow=True surfaceContactAndEffectShapeGate=PENDING");
    }
    catch(Exception error){AfterRestore(__instance);Report(error);}

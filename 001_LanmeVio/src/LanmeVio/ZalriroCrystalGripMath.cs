@@ -17,8 +17,8 @@ namespace LanmeVio
         /// the shaft, and throws when the hands cannot meet a rigid shaft or the fix exceeds 15
         /// degrees.
         /// </summary>
-        public static Quaternion Calculate(Matrix4x4 item, Vector3 nr,
-                                           Vector3 fr, Vector3 nl, Vector3 fl,
+        public static Quaternion Calculate(Matrix4x4 item, Vector3 nativeRight,
+                                           Vector3 fittedRight, Vector3 nativeLeft, Vector3 fittedLeft,
                                            out float weight, out float tilt)
         {
             weight = 0f;
@@ -26,8 +26,8 @@ namespace LanmeVio
             // Clearing the translation column leaves only rotation and scale, so the hand vectors
             // below are mapped as directions relative to the item.
             item.SetColumn(3, new Vector4(0f, 0f, 0f, 1f));
-            Vector3 l = item.inverse.MultiplyVector(nl);
-            Vector3 r = item.inverse.MultiplyVector(nr);
+            Vector3 l = item.inverse.MultiplyVector(nativeLeft);
+            Vector3 r = item.inverse.MultiplyVector(nativeRight);
             // Distance of the offhand from the shaft axis in the item's x/y plane; the shaft runs
             // along local z.
             float lateral = new Vector2(l.x - ShaftAxisX, l.y).magnitude;
@@ -37,7 +37,7 @@ namespace LanmeVio
                      ZalriroGripMath.Smooth((l.z - 0.03f) / 0.04f) *
                      ZalriroGripMath.Smooth((ShaftTop - l.z) / 0.05f);
             if (weight <= 0f) return Quaternion.identity;
-            float distance = (fl - fr).magnitude;
+            float distance = (fittedLeft - fittedRight).magnitude;
             float dx = l.x - r.x, dy = l.y - r.y;
             // The offhand keeps its x/y offset from the primary hand; the remaining hand span must
             // come from z. A span of 0.5 with dx 0.3 and dy 0 leaves 0.16, so the z offset is 0.4.
@@ -51,7 +51,7 @@ namespace LanmeVio
             // Rotates the fitted hand offset, turned back into the hand frame, onto the target
             // hand span.
             Quaternion full = Quaternion.FromToRotation(item.MultiplyVector(
-                new Vector3(dx, dy, z - r.z)), fl - fr);
+                new Vector3(dx, dy, z - r.z)), fittedLeft - fittedRight);
             tilt = Quaternion.Angle(Quaternion.identity, full);
             // A NaN angle is rejected together with rotations over 15 degrees.
             if (float.IsNaN(tilt) || tilt > 15f)

@@ -196,7 +196,7 @@ namespace ObtaTec
                     recipe.m_enabled = false;
                     ItemDrop.ItemData.SharedData crystal = RequireDrop(db, BaseItemId).m_itemData.m_shared;
                     ItemDrop.ItemData.SharedData source = RequireDrop(db, tier.StatsSource).m_itemData.m_shared;
-                    ItemDrop droppedTier = RequireDrop(db, tier.Id);
+                    ItemDrop tierDrop = RequireDrop(db, tier.Id);
                     ItemDrop.ItemData.SharedData chop = tier.ChopSource == null ? null : RequireDrop(db, tier.ChopSource).m_itemData.m_shared;
                     // Damage, durability, block and quality come from the stats source, the rest
                     // from the Crystal, and chop from ChopSource when one is set.
@@ -206,7 +206,7 @@ namespace ObtaTec
                     RequireIndependent(statData, crystal);
                     // Swaps in a fresh SharedData each pass, so repeated events rebuild it rather
                     // than stacking edits.
-                    droppedTier.m_itemData.m_shared = statData;
+                    tierDrop.m_itemData.m_shared = statData;
                     // Recipes with no resources are ignored; exactly one costed recipe must craft
                     // the source item.
                     Recipe[] native = db.m_recipes.Where(r => r && r.m_item && r.m_item.name == tier.RecipeSource && r.m_resources != null && r.m_resources.Length != 0).ToArray();
@@ -219,7 +219,7 @@ namespace ObtaTec
                     ItemDrop previousDrop = tier.Previous == null ? null : RequireDrop(db, tier.Previous);
                     // Copies the stock recipe into the owned one aimed at this tier; the stock
                     // recipe is only read.
-                    IndependentData.CopyRecipe(nativeRecipe, recipe, droppedTier);
+                    IndependentData.CopyRecipe(nativeRecipe, recipe, tierDrop);
                     recipe.m_resources = JesterProgression.ReforgeRequirements(nativeRecipe.m_resources, previousDrop);
                     // Lets reforged tiers be crafted new instead of only upgraded.
                     if (previousDrop != null) recipe.m_noCraftOnlyUpgrade = false;

@@ -271,9 +271,9 @@ namespace LanmeVio
         private readonly List<UnityEngine.Object> owned;
         private readonly Dictionary<int, Mesh> variants = new Dictionary<int, Mesh>();
 
-        public ZalriroSilverVisibility(VisEquipment v, SkinnedMeshRenderer b, SkinnedMeshRenderer p, GameObject[] components, List<UnityEngine.Object> owners)
+        public ZalriroSilverVisibility(VisEquipment v, SkinnedMeshRenderer b, SkinnedMeshRenderer p, GameObject[] components, List<UnityEngine.Object> ownedObjects)
         {
-            equipment = v; body = b; pants = p; armor = components; owned = owners; original = b.sharedMesh;
+            equipment = v; body = b; pants = p; armor = components; owned = ownedObjects; original = b.sharedMesh;
             // FaceBits holds one mask byte per body triangle, across all submeshes in order; any
             // other length would misalign Variant's lookup.
             if (Plugin.FaceBits.Length != original.triangles.Length / 3) throw new InvalidOperationException("Exact body-face coverage count");

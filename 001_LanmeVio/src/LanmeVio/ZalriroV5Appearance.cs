@@ -20,7 +20,7 @@ namespace LanmeVio
         private readonly List<UnityEngine.Object> owned=new List<UnityEngine.Object>();
         private readonly Dictionary<Renderer,bool> hidden=new Dictionary<Renderer,bool>();
         private Player player;private VisEquipment equipment;private SkinnedMeshRenderer nativeBody;
-        private Animator animator;private AnimatorCullingMode original;private bool cullingOwned;
+        private Animator animator;private AnimatorCullingMode originalCullingMode;private bool cullingOwned;
         private bool selected,faulted,initialized;private GameObject visual;private ZalriroV5FittedPoseDriver driver;
         private ZalriroV5GripAdapter grip;private ZalriroV5ClothClearance clearance;private ZalriroSilverVisibility silver;
         private ZalriroWolfCloak cloak;private GameObject cloakRoot;private static readonly FieldInfo animatorField=typeof(Character).GetField("m_animator",flags);
@@ -77,7 +77,7 @@ namespace LanmeVio
                 // back.
                 if (!cullingOwned)
                 {
-                    original = animator.cullingMode;
+                    originalCullingMode = animator.cullingMode;
                     cullingOwned = true;
                 }
                 // Forced every frame because the driver reads native bone poses, which would
@@ -244,7 +244,7 @@ namespace LanmeVio
         /// restored only if it is still AlwaysAnimate, so a mode changed by other code is left
         /// alone.
         /// </summary>
-        private void Restore(){if(cloak!=null)cloak.Restore();if(silver!=null)silver.Restore();if(grip!=null)grip.Restore();foreach(var p in hidden)if(p.Key)p.Key.enabled=p.Value;hidden.Clear();if(cullingOwned&&animator&&animator.cullingMode==AnimatorCullingMode.AlwaysAnimate)animator.cullingMode=original;cullingOwned=false;}
+        private void Restore(){if(cloak!=null)cloak.Restore();if(silver!=null)silver.Restore();if(grip!=null)grip.Restore();foreach(var p in hidden)if(p.Key)p.Key.enabled=p.Value;hidden.Clear();if(cullingOwned&&animator&&animator.cullingMode==AnimatorCullingMode.AlwaysAnimate)animator.cullingMode=originalCullingMode;cullingOwned=false;}
         private void DestroyVisual(){Restore();if(cloak!=null)cloak.Dispose();cloak=null;cloakRoot=null;if(grip!=null)grip.Clear();if(visual){visual.SetActive(false);UnityEngine.Object.Destroy(visual);}if(parts[0]){parts[0].SetActive(false);UnityEngine.Object.Destroy(parts[0]);}for(int i=0;i<5;i++){parts[i]=null;skins[i]=null;}foreach(var o in owned)if(o)UnityEngine.Object.Destroy(o);owned.Clear();visual=null;driver=null;grip=null;clearance=null;silver=null;}
         /// <summary>
         /// This runs during teardown too, when networking may already be gone, so errors are

@@ -64,11 +64,11 @@ namespace LanmeVio
             mesh.name = source.name + "_NATIVE_COORDINATE_TEST_COPY";
             if (owned != null) owned.Add(mesh);
 
-            var vertices = (Vector3[])source.vertices.Clone(); for (int i = 0; i < vertices.Length; ++i) vertices[i] = Reflect(vertices[i]); mesh.vertices = vertices;
-            var normals = (Vector3[])source.normals.Clone(); for (int i = 0; i < normals.Length; ++i) normals[i] = Reflect(normals[i]); mesh.normals = normals;
+            var vertices = source.vertices; for (int i = 0; i < vertices.Length; ++i) vertices[i] = Reflect(vertices[i]); mesh.vertices = vertices;
+            var normals = source.normals; for (int i = 0; i < normals.Length; ++i) normals[i] = Reflect(normals[i]); mesh.normals = normals;
             // The tangent's w sign is flipped because a mirror reverses handedness; without it,
             // normal maps would shade inverted.
-            var tangents = (Vector4[])source.tangents.Clone(); for (int i = 0; i < tangents.Length; ++i) tangents[i] = new Vector4(-tangents[i].x, tangents[i].y, tangents[i].z, -tangents[i].w); mesh.tangents = tangents;
+            var tangents = source.tangents; for (int i = 0; i < tangents.Length; ++i) tangents[i] = new Vector4(-tangents[i].x, tangents[i].y, tangents[i].z, -tangents[i].w); mesh.tangents = tangents;
             // The getter returns a copy, so it can be edited in place before being assigned back.
             var poses = source.bindposes; for (int i = 0; i < poses.Length; ++i) poses[i] = Conjugate(poses[i]); mesh.bindposes = poses;
             for (int s = 0; s < source.subMeshCount; ++s)

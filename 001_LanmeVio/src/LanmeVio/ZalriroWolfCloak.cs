@@ -191,8 +191,7 @@ namespace LanmeVio {
             if(sourceComponents.Length != 1)throw new InvalidOperationException("No unique original CapeWolf source84 Magica configuration");
             var source = sourceComponents[0];
             var sourceRenderer = (SkinnedMeshRenderer)source.SerializeData.sourceRenderers[0];
-            Renderer donorDrape = sourceRenderer;
-            if (donorDrape.sharedMaterials.Length != 1 || !donorDrape.sharedMaterial || !donorDrape.sharedMaterial.shader || !donorDrape.sharedMaterial.shader.isSupported)
+            if (sourceRenderer.sharedMaterials.Length != 1 || !sourceRenderer.sharedMaterial || !sourceRenderer.sharedMaterial.shader || !sourceRenderer.sharedMaterial.shader.isSupported)
                 throw new InvalidOperationException("Supported exact vanilla WolfCape material required");
             Material displayMaterial=ZalriroWolfCloakMaterials.Mantle(drape.sharedMaterial,owned);
             drape.sharedMaterial=displayMaterial;

@@ -93,8 +93,8 @@ namespace LanmeVio
                 // and armour active.
                 ready=true;TryLoadCloak(dir);
                 Info("ZALRIRO_V5_AUTHOR 0.5.10 READY assemblySHA256="+Hash(typeof(Plugin).Assembly.Location)
-                    +" bundleSHA256=6C2E51EEEA7BBCED0BBEB7A14C2A28023B8274F90955D792F099B57D41B89709"
-                    +" sourceSHA256=B7FE7C3574235353C5637B5426324A40452315B24EEBE2E6DA14439C4D6A0A1B"
+                    +" bundleSHA256="+BuildContract.BundleSHA256
+                    +" sourceSHA256="+BuildContract.SourceSHA256
                     +" F8=True silverArmor=True oldAvatarExcluded=True AuthorMode=True"
                     +" nativeAnimatorRetained=True liveVisualGate=PENDING");
             }catch(Exception ex){Logger.LogError("ZALRIRO_V5_TEST safely disabled; vanilla retained: "+ex);}
@@ -116,7 +116,7 @@ namespace LanmeVio
                 if(rs==null||rs.Length!=2||CloakPrefab.GetComponentsInChildren<Animator>(true).Length!=0)
                     throw new InvalidOperationException("Cloak two-renderer contract");
                 ZalriroWolfCloakItems.PrepareVisualTemplate(CloakPrefab);
-                Info("ZALRIRO_WOLF_CLOAK_ASSET verified hash=C1915510D2676F2EA1C48547D64E531E661FA00926F3AA7C2FFE8A1AE5152F42 physics=Pending");
+                Info("ZALRIRO_WOLF_CLOAK_ASSET verified hash="+ZalriroWolfCloakBuildContract.BundleSHA256+" physics=Pending");
             }
             catch(Exception e){CloakPrefab=null;Info("ZALRIRO_WOLF_CLOAK_UNAVAILABLE acceptedZalriroPreserved=True error="+e.Message);}
         }

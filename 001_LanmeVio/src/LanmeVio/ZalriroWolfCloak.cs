@@ -242,7 +242,7 @@ namespace LanmeVio {
             clearanceColliders.SetActive(true);
             shelter.SetPlayer(player);
             cloth.Initialize(); cloth.DisableAutoBuild();
-            Info("ZALRIRO_WOLF_CLOAK_BUILD prepared=True firstStartPending=True colliderClones="+colliderRoots.Count+" measuredCloakColliders="+clearanceColliders.Colliders.Count+" measurementSha256=012D8AC9954879DA865C7D3CB3267C7076352FA061623FBBEADA0A1018B3DAEC");
+            Info("ZALRIRO_WOLF_CLOAK_BUILD prepared=True firstStartPending=True colliderClones="+colliderRoots.Count+" measuredCloakColliders="+clearanceColliders.Colliders.Count+" measurementSha256="+ZalriroWolfCloakClearanceColliders.MeasurementSha256);
         }
         private void StartBuild(){
             // Guards against disposal, failure or deactivation between preparation and the

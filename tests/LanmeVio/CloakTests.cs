@@ -9,7 +9,7 @@ using UnityEngine.Rendering;
 using Xunit;
 using VertexAttribute = MagicaCloth2.VertexAttribute;
 
-/// <summary>Job L5, the wolf cloak's cloth, begun behind the art and identity checks: the cloak is built directly.</summary>
+/// <summary>The wolf cloak's cloth, begun behind the art and identity checks: the cloak is built directly.</summary>
 public class CloakTests : HostTest
 {
     sealed class OtherCollider : ColliderComponent { }

@@ -8,7 +8,7 @@ using Jotunn.Utils;
 using HarmonyLib;
 using UnityEngine.Rendering;
 using UnityEngine;
-namespace NH_Zalriro {[BepInPlugin(PluginGUID,PluginName,PluginVersion),BepInDependency("com.jotunn.jotunn","2.30.2"),BepInDependency(ArmorGUID,BepInDependency.DependencyFlags.SoftDependency)] public sealed class Plugin:BaseUnityPlugin{public const string PluginGUID="com.solnedex.nh_zalriro",PluginName="NH VLCE Author Support",PluginVersion="0.4.0";internal const string ArmorGUID="com.nostalgiaheroes.vlcejesterarmor";internal static BepInEx.Logging.ManualLogSource Log;internal static Mesh SourceMesh;internal static Material BodyMaterial,IsolationBase;internal static GameObject VisitPrefab;internal static SkinnedMeshRenderer TemplateSkin;internal static bool Ready;internal static ConfigEntry<bool> AuthorMode;internal static bool LocalActivationAllowed;Harmony harmony;AssetBundle bundle;ZDO localState;Player localPlayer;bool verifiedAuthor;float nextIdentityCheck;
+namespace NH_Zalriro {[BepInPlugin(PluginGUID,PluginName,PluginVersion),BepInDependency("com.jotunn.jotunn","2.30.2"),BepInDependency(ArmorGUID,BepInDependency.DependencyFlags.SoftDependency)] public sealed class Plugin:BaseUnityPlugin{public const string PluginGUID="com.solnedex.nh_zalriro",PluginName="NH VLCE Author Support",PluginVersion="0.4.0";internal const string ArmorGUID="com.nostalgiaheroes.vlcejesterarmor";internal static BepInEx.Logging.ManualLogSource Log;internal static Mesh SourceMesh;internal static Material BodyMaterial,IsolationBase;internal static GameObject PlayerModelPrefab;internal static SkinnedMeshRenderer TemplateSkin;internal static bool Ready;internal static ConfigEntry<bool> AuthorMode;internal static bool LocalActivationAllowed;Harmony harmony;AssetBundle bundle;ZDO localState;Player localPlayer;bool verifiedAuthor;float nextIdentityCheck;
 void Awake(){Log=Logger;try{
  // Throwing here lands in the catch, which disables only this companion and leaves the armor
  // running.
@@ -21,7 +21,7 @@ void Awake(){Log=Logger;try{
  // The bundle is hashed before loading so only the file with this exact SHA-256 is ever opened.
  using(var s=File.OpenRead(path))using(var h=SHA256.Create())if(BitConverter.ToString(h.ComputeHash(s)).Replace("-","")!="17BB6F91CDB9110101A5D144840CEAD281FCB304C96151D07FCE7834E5D8FF75")throw new InvalidOperationException("Author asset bundle fingerprint mismatch.");
  bundle=AssetUtils.LoadAssetBundle(path);if(bundle==null)throw new InvalidOperationException("Author asset bundle load failed.");
- VisitPrefab=bundle.LoadAsset<GameObject>("NH_Zalriro_PlayerModel");var sk=VisitPrefab!=null?VisitPrefab.GetComponentInChildren<SkinnedMeshRenderer>(true):null;
+ PlayerModelPrefab=bundle.LoadAsset<GameObject>("NH_Zalriro_PlayerModel");var sk=PlayerModelPrefab!=null?PlayerModelPrefab.GetComponentInChildren<SkinnedMeshRenderer>(true):null;
  // The resolver assumes this 53-bone, Hips-rooted layout, so any other prefab is refused at load.
  if(sk==null||sk.sharedMesh==null||sk.sharedMaterial==null||sk.sharedMesh.name!="Zalriro_v2_native"||sk.bones.Length!=53||sk.sharedMesh.bindposes.Length!=53||sk.rootBone==null||sk.rootBone.name!="Hips")throw new InvalidOperationException("Author Native53 asset contract failed.");
  TemplateSkin=sk;SourceMesh=sk.sharedMesh;BodyMaterial=sk.sharedMaterial;IsolationBase=bundle.LoadAsset<Material>("NH_Zalriro_IsolationBase");if(IsolationBase==null||!IsolationBase.HasProperty("_MainTex")||IsolationBase.GetTexture("_MainTex")==null)throw new InvalidOperationException("Author paired base atlas missing.");

@@ -33,6 +33,6 @@ namespace LanmeVio
         public static readonly double[] PlayerRegistration = new double[3];
         static double[] Identities(int size){ var a=new double[53*size*size]; for(int bone=0;bone<53;bone++)for(int i=0;i<size;i++)a[(bone*size+i)*size+i]=1; return a; }
         // Names is declared first, so it is already set when these initializers run.
-        static int[] Indices(params string[] names){ return names.Select(n=>Array.IndexOf(Names,n)).ToArray(); }
+        internal static int[] Indices(params string[] names){ return names.Select(n=>Array.IndexOf(Names,n)).ToArray(); }
     }
 }
